@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Configuration;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -109,7 +110,7 @@ namespace LorvaTro
 
             try
             {
-                var api = new ServerApi(key, ServerUrl);
+                var api = new ServerApi(key, ConfigurationManager.AppSettings["ServerUrl"] ?? ServerUrl);
 
                 // ключ не тот или пользователя нет — увидим здесь, не дожидаясь ошибок на списке
                 string publicKey = await Task.Run(() => api.GetUserPublicKeyAsync());

@@ -28,7 +28,7 @@ namespace LorvaTro.Core
         /// <summary>Путь к DLL версии относительно папки пакета.</summary>
         private static string ModuleName(string versionId, string pluginName)
         {
-            return "./Contents/Win64/" + versionId + "/" + pluginName + ".dll";
+            return "./Contents/Windows/" + versionId + "/" + pluginName + ".dll";
         }
 
         private static void CreatePackageIfMissing(string bundle)

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace LorvaTro
+{
+    public partial class App : Application
+    {
+    }
+}
