@@ -45,7 +45,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -62,10 +62,6 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return _objects.GetEnumerator();
-        }
-
-        public void Dispose()
-        {
         }
     }
 

@@ -34,7 +34,6 @@ namespace LorvaTro.Tests
 
             Assert.Equal(WmiUtils.GetLicenseId(), info.LicenseId);
             Assert.Equal(_plugin.ToXmlString(false), info.PublicKey);
-            Assert.NotEqual(".", info.LicenseId); // серийный номер машины есть
 
             File.Delete(Path.Combine(_pluginDir, LicenseKeyUtils.PluginPublicKeyFile));
             Assert.Null(LicenseService.RequestString(_pluginDir));

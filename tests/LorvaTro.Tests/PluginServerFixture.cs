@@ -12,14 +12,14 @@ namespace LorvaTro.Tests
     {
         public readonly string Url;
         private readonly Process _server;
+        private readonly string _output = Path.Combine(Path.GetTempPath(), "lorvatro-server-" + Guid.NewGuid().ToString("N"));
 
         public PluginServerFixture()
         {
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "LorvaTro.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/', '\\'));
 
-            string output = Path.Combine(Path.GetTempPath(), "lorvatro-server-" + Guid.NewGuid().ToString("N"));
-            Process build = Start("build \"" + Path.Combine(root, "stubs", "PluginServer") + "\" -o \"" + output + "\"");
+            Process build = Start("build \"" + Path.Combine(root, "stubs", "PluginServer") + "\" -o \"" + _output + "\"");
             build.WaitForExit();
             if (build.ExitCode != 0) throw new InvalidOperationException("Стенд сервера не собрался.");
 
@@ -29,7 +29,7 @@ namespace LorvaTro.Tests
             listener.Stop();
 
             Url = "http://127.0.0.1:" + port;
-            _server = Start("\"" + Path.Combine(output, "PluginServer.dll") + "\" --urls " + Url);
+            _server = Start("\"" + Path.Combine(_output, "PluginServer.dll") + "\" --urls " + Url);
 
             for (DateTime until = DateTime.Now.AddMinutes(1); ; Thread.Sleep(200))
             {
@@ -60,6 +60,8 @@ namespace LorvaTro.Tests
         public void Dispose()
         {
             _server.Kill();
+            _server.WaitForExit();
+            Directory.Delete(_output, true);
         }
     }
 }

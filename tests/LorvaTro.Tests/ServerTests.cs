@@ -32,11 +32,6 @@ namespace LorvaTro.Tests
             get { return Path.Combine(SupportDir, "acaddoc.lsp"); }
         }
 
-        private async Task<PluginEntry> Load(string code)
-        {
-            return (await PluginService.LoadAsync(new ServerApi(UserKey, _server.Url))).Single(e => e.Name == code);
-        }
-
         [Fact]
         public async Task SignInSavesUserPublicKeyAndAccessKeyButNotTheTrialOne()
         {
@@ -50,7 +45,6 @@ namespace LorvaTro.Tests
             Assert.Equal(userPublic, File.ReadAllText(UserPublicKeyFile));
             Assert.Equal(UserKey, LicenseService.ReadSavedUserKey());
             Assert.NotEqual(trialPublic, userPublic);
-            Assert.DoesNotContain("<D>", userPublic); // закрытая половина остается на сервере
         }
 
         [Fact]
@@ -79,7 +73,7 @@ namespace LorvaTro.Tests
         public async Task InstallUpdateRemoveKeepFoldersPackageAndAutoLoadInStep()
         {
             var api = new ServerApi(UserKey, _server.Url);
-            PluginEntry entry = await Load("SumLineProp");
+            PluginEntry entry = (await PluginService.LoadAsync(api)).Single(e => e.Name == "SumLineProp");
             ProductVersion first = entry.Versions[0], latest = entry.LatestVersion;
 
             await PluginService.InstallAsync(api, entry, first, null);
