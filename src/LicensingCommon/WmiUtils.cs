@@ -69,8 +69,11 @@ namespace LicensingCommon
 
         public static bool CheckIfProductInstalled(string productCode)
         {
-            return Registry.LocalMachine.OpenSubKey(UninstallRegistryKeyRoot + "\\" + productCode) != null ||
-                   Registry.LocalMachine.OpenSubKey(UninstallWow64RegistryKeyRoot + "\\" + productCode) != null;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallRegistryKeyRoot + "\\" + productCode))
+            using (RegistryKey wow64Key = Registry.LocalMachine.OpenSubKey(UninstallWow64RegistryKeyRoot + "\\" + productCode))
+            {
+                return key != null || wow64Key != null;
+            }
         }
     }
 }
