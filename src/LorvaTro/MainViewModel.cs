@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Configuration;
 using System.Linq;
@@ -174,7 +175,7 @@ namespace LorvaTro
         /// <summary>Обязательные плагины — сами, без вопросов.</summary>
         private async Task AutoInstall()
         {
-            System.Collections.Generic.List<PluginEntry> missing;
+            List<PluginEntry> missing;
             try
             {
                 missing = PluginService.PluginsToAutoInstall(Plugins.Select(p => p.Entry)).ToList();

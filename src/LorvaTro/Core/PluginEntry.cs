@@ -1,6 +1,4 @@
-using LicensingCommon;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
 
 namespace LorvaTro.Core
